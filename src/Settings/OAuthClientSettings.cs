@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Jalronor.Sdk.Desktop.Settings;
 
 namespace Jalronor.Sdk.Desktop.OAuth.Settings;
 
