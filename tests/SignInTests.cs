@@ -1,0 +1,143 @@
+using Jalronor.Sdk.Desktop.OAuth.Settings;
+using Jalronor.Sdk.Desktop.OAuth.Tokens;
+using Jalronor.Sdk.Desktop.OAuth.Waits;
+using Jalronor.Sdk.Desktop.Projects;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Time.Testing;
+using Stubs;
+using Xunit;
+
+namespace Jalronor.Sdk.Desktop.OAuth.Tests;
+
+public sealed class SignInTests : IDisposable
+{
+    private readonly StandInIssuer _issuer = Host.StartIssuer();
+    private readonly InMemorySecretStore _store = new();
+    private readonly OAuthTokenSlot _slot;
+    private readonly OAuthSecrets _secrets = new() { ClientSecret = "secret", Password = "wonderland" };
+
+    public SignInTests() => _slot = OAuthTokenSlot.Of(new SavedProjectSecrets(_store), new SavedProjectId(Guid.NewGuid()));
+
+    public void Dispose() => _issuer.Dispose();
+
+    private OAuthClientSettings Settings(OAuthFlow flow) => new()
+    {
+        Flow = flow,
+        UsesDiscovery = true,
+        Issuer = _issuer.Address,
+        ClientId = "client",
+        Username = "alice",
+        Scope = "openid profile",
+    };
+
+    [Fact]
+    public async Task DiscoveryFindsTheEndpointsOrSaysWhyNot()
+    {
+        using var provider = Host.SigningIn(TimeProvider.System);
+        var dispatcher = provider.Dispatcher();
+
+        var found = await dispatcher.QueryAsync(new DiscoverOAuthEndpoints(new Uri(_issuer.Address)));
+        var unreachable = await dispatcher.QueryAsync(new DiscoverOAuthEndpoints(new Uri($"http://127.0.0.1:{Host.FreePort()}")));
+        var notADocument = await dispatcher.QueryAsync(new DiscoverOAuthEndpoints(new Uri($"{_issuer.Address}/elsewhere")));
+
+        Assert.Null(found.Failure);
+        Assert.Equal(new Uri($"{_issuer.Address}/token"), found.Endpoints!.TokenEndpoint);
+        Assert.Equal(new Uri($"{_issuer.Address}/device"), found.Endpoints.DeviceAuthorizationEndpoint);
+        Assert.Equal(OAuthRefusal.Unreachable, unreachable.Failure?.Refusal);
+        Assert.Equal(OAuthRefusal.DiscoveryRefused, notADocument.Failure?.Refusal);
+    }
+
+    [Theory]
+    [InlineData(OAuthFlow.ClientCredentials, OAuthSecretPlacement.Body, "client")]
+    [InlineData(OAuthFlow.ClientCredentials, OAuthSecretPlacement.BasicHeader, "client")]
+    [InlineData(OAuthFlow.Password, OAuthSecretPlacement.Body, "alice")]
+    public async Task SignsInAndKeepsTheTokenWithItsClaims(OAuthFlow flow, OAuthSecretPlacement placement, string subject)
+    {
+        using var provider = Host.SigningIn(TimeProvider.System, _store);
+        var dispatcher = provider.Dispatcher();
+
+        var outcome = await dispatcher.SendAsync(
+            new ObtainOAuthToken(_slot, Settings(flow) with { SecretPlacement = placement }, _secrets, null));
+
+        var token = Assert.IsType<OAuthToken>(outcome.Token);
+        Assert.Equal("openid profile", token.Scope);
+        Assert.True(token.ExpiresAt > DateTimeOffset.UtcNow);
+        Assert.Contains(new OAuthClaim { Name = "sub", Value = subject }, token.Claims);
+        Assert.Contains(new OAuthClaim { Name = "aud", Value = "client" }, token.Claims);
+        Assert.Same(token, await dispatcher.QueryAsync(new GetKeptOAuthToken(_slot)));
+        Assert.NotNull(await _store.ReadAsync(_slot.SecretKey!, default));
+    }
+
+    [Fact]
+    public async Task AWrongSecretIsRefusedWithTheIssuersError()
+    {
+        using var provider = Host.SigningIn(TimeProvider.System);
+
+        var outcome = await provider.Dispatcher().SendAsync(new ObtainOAuthToken(
+            _slot, Settings(OAuthFlow.ClientCredentials), _secrets with { ClientSecret = "wrong" }, null));
+
+        Assert.Equal(OAuthRefusal.ServerRefused, outcome.Failure?.Refusal);
+        Assert.Equal("invalid_client", outcome.Failure?.Error);
+        Assert.NotNull(outcome.Failure?.Description);
+    }
+
+    [Fact]
+    public async Task SignsInByADeviceCodeApprovedAtItsVerificationAddress()
+    {
+        using var provider = Host.SigningIn(TimeProvider.System);
+        var reported = new TaskCompletionSource<OAuthDeviceCode>();
+
+        var signingIn = provider.Dispatcher().SendAsync(new ObtainOAuthToken(
+            _slot, Settings(OAuthFlow.DeviceCode), _secrets, new Progress<OAuthDeviceCode>(code => reported.TrySetResult(code))));
+        var code = await reported.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        using var approval = await new HttpClient().GetAsync(code.VerificationUriComplete);
+        var outcome = await signingIn.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.True(approval.IsSuccessStatusCode);
+        Assert.Contains(new OAuthClaim { Name = "sub", Value = "alice" }, outcome.Token!.Claims);
+    }
+
+    [Fact]
+    public async Task CancellingTheWaitAbandonsADeviceCodeSignIn()
+    {
+        using var provider = Host.SigningIn(TimeProvider.System);
+        var dispatcher = provider.Dispatcher();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await using var waiting = dispatcher.StreamAsync(new WatchOAuthWait(_slot.Name), timeout.Token).GetAsyncEnumerator();
+        Assert.True(await waiting.MoveNextAsync());
+        Assert.False(waiting.Current);
+
+        var signingIn = dispatcher.SendAsync(new ObtainOAuthToken(_slot, Settings(OAuthFlow.DeviceCode), _secrets, null));
+        Assert.True(await waiting.MoveNextAsync());
+        Assert.True(waiting.Current);
+        await dispatcher.SendAsync(new CancelOAuthWait(_slot.Name));
+
+        Assert.Equal(OAuthRefusal.Abandoned, (await signingIn.WaitAsync(timeout.Token)).Failure?.Refusal);
+        Assert.True(await waiting.MoveNextAsync());
+        Assert.False(waiting.Current);
+    }
+
+    [Fact]
+    public async Task AnExpiredTokenIsRenewedAndDiscardedWhenTheRefreshIsRefused()
+    {
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        using var provider = Host.SigningIn(clock, _store);
+        var keeper = provider.GetRequiredService<OAuthTokenKeeper>();
+        var settings = Settings(OAuthFlow.Password);
+        var obtained = (await provider.Dispatcher().SendAsync(new ObtainOAuthToken(_slot, settings, _secrets, null))).Token!;
+
+        Assert.Same(obtained, (await keeper.TokenForAsync(_slot, settings, _secrets, default))?.Token);
+        clock.Advance(obtained.ExpiresAt!.Value - clock.GetUtcNow());
+        var renewed = (await keeper.TokenForAsync(_slot, settings, _secrets, default))?.Token;
+
+        Assert.NotNull(renewed);
+        Assert.NotEqual(obtained.AccessToken, renewed.AccessToken);
+        Assert.Equal(obtained.RefreshToken, renewed.RefreshToken);
+        Assert.Equal(clock.GetUtcNow().AddSeconds(60), renewed.ExpiresAt);
+        Assert.Same(renewed, await provider.Dispatcher().QueryAsync(new GetKeptOAuthToken(_slot)));
+
+        await keeper.KeepAsync(_slot, renewed with { RefreshToken = "revoked", ExpiresAt = clock.GetUtcNow() }, default);
+        Assert.Null(await keeper.TokenForAsync(_slot, settings, _secrets, default));
+        Assert.Null(await _store.ReadAsync(_slot.SecretKey!, default));
+    }
+}
