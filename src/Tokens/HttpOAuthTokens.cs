@@ -1,7 +1,12 @@
 using System.Buffers.Text;
+using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Web;
 using Jalronor.Sdk.Desktop.OAuth.Settings;
 
 namespace Jalronor.Sdk.Desktop.OAuth.Tokens;
@@ -44,7 +49,7 @@ public sealed class HttpOAuthTokens(HttpClient http, TimeProvider clock) : IOAut
                     null,
                     cancellationToken).ConfigureAwait(false),
                 OAuthFlow.DeviceCode => await DeviceCodeAsync(endpoints, settings, secrets, deviceCode, cancellationToken).ConfigureAwait(false),
-                _ => throw new NotSupportedException($"The {settings.Flow} grant is not supported yet."),
+                _ => await BrowserAsync(endpoints, settings, secrets, cancellationToken).ConfigureAwait(false),
             };
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -164,6 +169,125 @@ public sealed class HttpOAuthTokens(HttpClient http, TimeProvider clock) : IOAut
             else if (refused?.Error != "authorization_pending")
             {
                 return refused is null ? Outcome(polled!, null) : OAuthOutcome.Refused(refused);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The authorization code grant with PKCE, or the implicit grant: the system browser is sent to
+    /// the authorization endpoint, and comes back to a listener at the redirect address.
+    /// </summary>
+    private async Task<OAuthOutcome> BrowserAsync(
+        OAuthEndpoints endpoints,
+        OAuthClientSettings settings,
+        OAuthSecrets secrets,
+        CancellationToken cancellationToken)
+    {
+        if (endpoints.AuthorizationEndpoint is not { } authorization)
+        {
+            return OAuthOutcome.Refused(OAuthRefusal.DiscoveryRefused);
+        }
+
+        var listener = new TcpListener(IPAddress.Loopback, settings.RedirectPort ?? 0);
+        try
+        {
+            listener.Start();
+        }
+        catch (SocketException exception) when (exception.SocketErrorCode is SocketError.AddressAlreadyInUse)
+        {
+            return OAuthOutcome.Refused(new OAuthFailure { Refusal = OAuthRefusal.PortInUse, Port = settings.RedirectPort });
+        }
+
+        try
+        {
+            var host = settings.RedirectHost is OAuthRedirectHost.Localhost ? "localhost" : "127.0.0.1";
+            var redirect = $"http://{host}:{((IPEndPoint)listener.LocalEndpoint).Port}{settings.RedirectPath}";
+            var byCode = settings.Flow is OAuthFlow.AuthorizationCode;
+            var state = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
+            var verifier = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
+            var query = Starting(settings, new()
+            {
+                ["response_type"] = byCode ? "code" : "token",
+                ["client_id"] = settings.ClientId,
+                ["redirect_uri"] = redirect,
+                ["state"] = state,
+            });
+            if (byCode)
+            {
+                query["code_challenge"] = Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+                query["code_challenge_method"] = "S256";
+            }
+
+            var separator = authorization.Query.Length > 0 ? "&" : "?";
+            var encoded = await new FormUrlEncodedContent(query).ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            Process.Start(new ProcessStartInfo($"{authorization.AbsoluteUri}{separator}{encoded}") { UseShellExecute = true })
+                ?.Dispose();
+
+            var answer = await RedirectAsync(listener, settings.RedirectPath!, cancellationToken).ConfigureAwait(false);
+            if (answer.GetValueOrDefault("state") != state)
+            {
+                return OAuthOutcome.Refused(OAuthRefusal.ServerRefused);
+            }
+
+            return byCode && Refusal(answer) is null
+                ? await TokenAsync(
+                    endpoints.TokenEndpoint,
+                    settings,
+                    secrets,
+                    new()
+                    {
+                        ["grant_type"] = "authorization_code",
+                        ["code"] = answer.GetValueOrDefault("code")!,
+                        ["redirect_uri"] = redirect,
+                        ["code_verifier"] = verifier,
+                    },
+                    null,
+                    cancellationToken).ConfigureAwait(false)
+                : Outcome(answer, null);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    /// <summary>
+    /// Answers the browser until it comes back to <paramref name="path"/> with parameters, and gives
+    /// those. The implicit grant's token comes in the fragment, which a browser doesn't send: the
+    /// page answering the bare redirect sends the fragment back as the query.
+    /// </summary>
+    private static async Task<Dictionary<string, string>> RedirectAsync(
+        TcpListener listener,
+        string path,
+        CancellationToken cancellationToken)
+    {
+        while (true)
+        {
+            using var client = await listener.AcceptTcpClientAsync(cancellationToken).ConfigureAwait(false);
+            using var stream = client.GetStream();
+            using var reader = new StreamReader(stream, leaveOpen: true);
+            var target = (await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false))?.Split(' ') is [_, var asked, ..]
+                ? asked
+                : "/";
+            while (!string.IsNullOrEmpty(await reader.ReadLineAsync(cancellationToken).ConfigureAwait(false)))
+            {
+            }
+
+            var address = new Uri(new Uri("http://redirect"), target);
+            var parameters = HttpUtility.ParseQueryString(address.Query);
+            var page = parameters.Count == 0
+                ? "<script>location.replace(location.pathname + '?' + location.hash.slice(1))</script>"
+                : "<p>Signed in. You can close this window.</p>";
+            var body = Encoding.UTF8.GetBytes(page);
+            await stream.WriteAsync(
+                Encoding.ASCII.GetBytes(
+                    $"HTTP/1.1 200 OK\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"),
+                cancellationToken).ConfigureAwait(false);
+            await stream.WriteAsync(body, cancellationToken).ConfigureAwait(false);
+
+            if (address.AbsolutePath == path && parameters.Count > 0)
+            {
+                return parameters.AllKeys.OfType<string>().ToDictionary(name => name, name => parameters[name]!, StringComparer.Ordinal);
             }
         }
     }
