@@ -1,7 +1,8 @@
 // Stand-in for an OAuth 2.0 authorization server, the sign-in service these machines lack. It
 // serves on 127.0.0.1 at the address it is given and knows one client and one user. It serves the
-// metadata document, a token endpoint, a device authorization endpoint and a verification page
-// that approves a user code as the user on another device would. Tokens are fresh random values
+// metadata document, an authorization endpoint that approves at once as a user who consents, a
+// token endpoint, a device authorization endpoint and a verification page that approves a user
+// code as the user on another device would. Tokens are fresh random values
 // with a short expires_in; an unsigned id token is added when the scope asks for openid.
 //   dotnet run --project stubs -- ADDRESS CLIENT_ID CLIENT_SECRET USERNAME PASSWORD
 using System.Buffers.Text;
@@ -26,6 +27,7 @@ public sealed class StandInIssuer : IDisposable
     private readonly string _password;
     private readonly ConcurrentDictionary<string, DeviceGrant> _devices = new();
     private readonly ConcurrentDictionary<string, Grant> _refreshTokens = new();
+    private readonly ConcurrentDictionary<string, CodeGrant> _codes = new();
 
     public StandInIssuer(Uri address, string clientId, string clientSecret, string username, string password)
     {
@@ -76,14 +78,22 @@ public sealed class StandInIssuer : IDisposable
             "/.well-known/openid-configuration" => (200, Json(new()
             {
                 ["issuer"] = Address,
+                ["authorization_endpoint"] = $"{Address}/authorize",
                 ["token_endpoint"] = $"{Address}/token",
                 ["device_authorization_endpoint"] = $"{Address}/device",
             })),
             "/token" when request.HttpMethod == "POST" => Token(request, form),
             "/device" when request.HttpMethod == "POST" => Device(request, form),
+            "/authorize" => Authorize(form),
             "/verify" => Verify(form["user_code"]),
             _ => (404, "<p>Not found.</p>"),
         };
+
+        if (status == 302)
+        {
+            // A redirect's body is where it sends the browser.
+            context.Response.RedirectLocation = body;
+        }
 
         var bytes = Encoding.UTF8.GetBytes(body);
         context.Response.StatusCode = status;
@@ -121,10 +131,38 @@ public sealed class StandInIssuer : IDisposable
 
                 _devices.TryRemove(form["device_code"]!, out _);
                 return (200, Json(Tokens(new Grant(_username, device.Scope), refreshable: true)));
-            case "client_credentials" or "password" or "refresh_token" or "urn:ietf:params:oauth:grant-type:device_code":
+            case "authorization_code" when _codes.TryRemove(form["code"] ?? "", out var code)
+                && code.RedirectUri == form["redirect_uri"]
+                && code.Challenge == Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"] ?? ""))):
+                return (200, Json(Tokens(new Grant(_username, code.Scope), refreshable: true)));
+            case "authorization_code" or "client_credentials" or "password" or "refresh_token" or "urn:ietf:params:oauth:grant-type:device_code":
                 return Error(400, "invalid_grant");
             default:
                 return Error(400, "unsupported_grant_type");
+        }
+    }
+
+    /// <summary>Approves at once, redirecting with a code or, for the implicit grant, the tokens in the fragment.</summary>
+    private (int, string) Authorize(NameValueCollection query)
+    {
+        var redirectUri = query["redirect_uri"];
+        var state = new Dictionary<string, object> { ["state"] = query["state"] ?? "" };
+        if (query["client_id"] != _clientId)
+        {
+            return (302, $"{redirectUri}?{Query(new(state) { ["error"] = "unauthorized_client" })}");
+        }
+
+        var grant = new Grant(_username, query["scope"]);
+        switch (query["response_type"])
+        {
+            case "code" when query["code_challenge_method"] == "S256":
+                var code = Random();
+                _codes[code] = new CodeGrant(redirectUri, query["code_challenge"], grant.Scope);
+                return (302, $"{redirectUri}?{Query(new(state) { ["code"] = code })}");
+            case "token":
+                return (302, $"{redirectUri}#{Query(new(Tokens(grant, refreshable: false).Concat(state)))}");
+            default:
+                return (302, $"{redirectUri}?{Query(new(state) { ["error"] = "unsupported_response_type" })}");
         }
     }
 
@@ -214,11 +252,16 @@ public sealed class StandInIssuer : IDisposable
     private static (int, string) Error(int status, string error)
         => (status, Json(new() { ["error"] = error, ["error_description"] = $"The stand-in issuer answers {error}." }));
 
+    private static string Query(Dictionary<string, object> fields)
+        => string.Join('&', fields.Select(field => $"{field.Key}={Uri.EscapeDataString($"{field.Value}")}"));
+
     private static string Json(Dictionary<string, object> fields) => JsonSerializer.Serialize(fields);
 
     private static string Random() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
 
     private sealed record Grant(string Subject, string? Scope);
+
+    private sealed record CodeGrant(string? RedirectUri, string? Challenge, string? Scope);
 
     private sealed record DeviceGrant(string UserCode, string? Scope, DateTimeOffset ExpiresAt)
     {
