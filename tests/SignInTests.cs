@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Jalronor.Sdk.Desktop.OAuth.Settings;
 using Jalronor.Sdk.Desktop.OAuth.Tokens;
 using Jalronor.Sdk.Desktop.OAuth.Waits;
@@ -115,6 +117,43 @@ public sealed class SignInTests : IDisposable
         Assert.Equal(OAuthRefusal.Abandoned, (await signingIn.WaitAsync(timeout.Token)).Failure?.Refusal);
         Assert.True(await waiting.MoveNextAsync());
         Assert.False(waiting.Current);
+    }
+
+    [Theory]
+    [InlineData(OAuthFlow.AuthorizationCode, true, OAuthRedirectHost.Loopback)]
+    [InlineData(OAuthFlow.AuthorizationCode, false, OAuthRedirectHost.Localhost)]
+    [InlineData(OAuthFlow.Implicit, false, OAuthRedirectHost.Loopback)]
+    public async Task SignsInThroughTheBrowser(OAuthFlow flow, bool portGiven, OAuthRedirectHost host)
+    {
+        using var provider = Host.SigningIn(TimeProvider.System);
+        var settings = Settings(flow) with { RedirectPort = portGiven ? Host.FreePort() : null, RedirectHost = host };
+
+        var outcome = await provider.Dispatcher().SendAsync(new ObtainOAuthToken(_slot, settings, _secrets, null))
+            .WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Null(outcome.Failure);
+        Assert.Equal("openid profile", outcome.Token!.Scope);
+        Assert.Contains(new OAuthClaim { Name = "sub", Value = "alice" }, outcome.Token.Claims);
+    }
+
+    [Fact]
+    public async Task TheBrowserGrantsReportTheIssuersErrorAndATakenPort()
+    {
+        using var provider = Host.SigningIn(TimeProvider.System);
+        var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        var port = ((IPEndPoint)taken.LocalEndpoint).Port;
+
+        var stranger = await provider.Dispatcher().SendAsync(new ObtainOAuthToken(
+            _slot, Settings(OAuthFlow.AuthorizationCode) with { ClientId = "stranger" }, _secrets, null))
+            .WaitAsync(TimeSpan.FromSeconds(20));
+        var inUse = await provider.Dispatcher().SendAsync(new ObtainOAuthToken(
+            _slot, Settings(OAuthFlow.Implicit) with { RedirectPort = port }, _secrets, null));
+        taken.Stop();
+
+        Assert.Equal(OAuthRefusal.ServerRefused, stranger.Failure?.Refusal);
+        Assert.Equal("unauthorized_client", stranger.Failure?.Error);
+        Assert.Equal(new OAuthFailure { Refusal = OAuthRefusal.PortInUse, Port = port }, inUse.Failure);
     }
 
     [Fact]
