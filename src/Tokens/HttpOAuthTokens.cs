@@ -40,7 +40,12 @@ public sealed class HttpOAuthTokens(HttpClient http, TimeProvider clock) : IOAut
             return settings.Flow switch
             {
                 OAuthFlow.ClientCredentials => await TokenAsync(
-                    endpoints.TokenEndpoint, settings, secrets, Starting(settings, new() { ["grant_type"] = "client_credentials" }), null, cancellationToken).ConfigureAwait(false),
+                    endpoints.TokenEndpoint,
+                    settings,
+                    secrets,
+                    Starting(settings, new() { ["grant_type"] = "client_credentials" }),
+                    null,
+                    cancellationToken).ConfigureAwait(false),
                 OAuthFlow.Password => await TokenAsync(
                     endpoints.TokenEndpoint,
                     settings,
