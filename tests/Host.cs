@@ -23,11 +23,11 @@ internal static class Host
     }
 
     /// <summary>A host that signs in over HTTP, on <paramref name="clock"/>.</summary>
-    public static ServiceProvider SigningIn(TimeProvider clock, ISecretStore? store = null)
+    public static ServiceProvider SigningIn(TimeProvider clock, ISecretStore? store = null, HttpMessageHandler? handler = null)
         => Build(store, services =>
         {
             services.AddSingleton(clock);
-            services.AddSingleton<IOAuthTokens>(new HttpOAuthTokens(new HttpClient(), clock));
+            services.AddSingleton<IOAuthTokens>(new HttpOAuthTokens(new HttpClient(handler ?? new HttpClientHandler()), clock));
         });
 
     public static StandInIssuer StartIssuer()

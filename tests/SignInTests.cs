@@ -55,7 +55,8 @@ public sealed class SignInTests : IDisposable
     [InlineData(OAuthFlow.Password, OAuthSecretPlacement.Body, "alice")]
     public async Task SignsInAndKeepsTheTokenWithItsClaims(OAuthFlow flow, OAuthSecretPlacement placement, string subject)
     {
-        using var provider = Host.SigningIn(TimeProvider.System, _store);
+        var sent = new SentAuthorizations();
+        using var provider = Host.SigningIn(TimeProvider.System, _store, sent);
         var dispatcher = provider.Dispatcher();
 
         var outcome = await dispatcher.SendAsync(
@@ -68,6 +69,7 @@ public sealed class SignInTests : IDisposable
         Assert.Contains(new OAuthClaim { Name = "aud", Value = "client" }, token.Claims);
         Assert.Same(token, await dispatcher.QueryAsync(new GetKeptOAuthToken(_slot)));
         Assert.NotNull(await _store.ReadAsync(_slot.SecretKey!, default));
+        Assert.Equal(placement is OAuthSecretPlacement.BasicHeader ? "Basic" : null, sent.Schemes.Last());
     }
 
     [Fact]
@@ -178,5 +180,17 @@ public sealed class SignInTests : IDisposable
         await keeper.KeepAsync(_slot, renewed with { RefreshToken = "revoked", ExpiresAt = clock.GetUtcNow() }, default);
         Assert.Null(await keeper.TokenForAsync(_slot, settings, _secrets, default));
         Assert.Null(await _store.ReadAsync(_slot.SecretKey!, default));
+    }
+
+    /// <summary>Notes the scheme of each request's Authorization header, to see where the secret went.</summary>
+    private sealed class SentAuthorizations() : DelegatingHandler(new HttpClientHandler())
+    {
+        public List<string?> Schemes { get; } = [];
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Schemes.Add(request.Headers.Authorization?.Scheme);
+            return base.SendAsync(request, cancellationToken);
+        }
     }
 }
