@@ -93,7 +93,8 @@ public sealed class HttpOAuthTokens(HttpClient http, TimeProvider clock) : IOAut
     {
         ArgumentNullException.ThrowIfNull(issuer);
 
-        using var request = new HttpRequestMessage(
+        // SendAsync disposes the request.
+        var request = new HttpRequestMessage(
             HttpMethod.Get, issuer.AbsoluteUri.TrimEnd('/') + "/.well-known/openid-configuration");
         var (document, failure) = await SendAsync(request, cancellationToken).ConfigureAwait(false);
         if (failure is not null)
