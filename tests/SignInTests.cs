@@ -182,6 +182,46 @@ public sealed class SignInTests : IDisposable
         Assert.Null(await _store.ReadAsync(_slot.SecretKey!, default));
     }
 
+    [Fact]
+    public async Task ASignInThatEndsDuringARenewalIsKeptAfterIt()
+    {
+        var clock = new FakeTimeProvider(DateTimeOffset.UtcNow);
+        var held = new HeldRefreshes();
+        using var provider = Host.SigningIn(clock, _store, held);
+        var settings = Settings(OAuthFlow.Password);
+        var obtained = (await provider.Dispatcher().SendAsync(new ObtainOAuthToken(_slot, settings, _secrets, null))).Token!;
+        clock.Advance(obtained.ExpiresAt!.Value - clock.GetUtcNow());
+
+        var renewal = provider.GetRequiredService<OAuthTokenKeeper>().TokenForAsync(_slot, settings, _secrets, default);
+        await held.Started.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        var signIn = provider.Dispatcher().SendAsync(new ObtainOAuthToken(_slot, settings, _secrets, null));
+        await Task.WhenAny(signIn, Task.Delay(TimeSpan.FromSeconds(1)));
+        held.Release.SetResult();
+        await renewal;
+        var fresh = (await signIn).Token!;
+
+        Assert.Same(fresh, await provider.Dispatcher().QueryAsync(new GetKeptOAuthToken(_slot)));
+        Assert.Contains(fresh.AccessToken, await _store.ReadAsync(_slot.SecretKey!, default));
+    }
+
+    /// <summary>Holds each refresh request until released.</summary>
+    private sealed class HeldRefreshes() : DelegatingHandler(new HttpClientHandler())
+    {
+        public TaskCompletionSource Started { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public TaskCompletionSource Release { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.Content is not null && (await request.Content.ReadAsStringAsync(cancellationToken)).Contains("grant_type=refresh_token"))
+            {
+                Started.TrySetResult();
+                await Release.Task;
+            }
+            return await base.SendAsync(request, cancellationToken);
+        }
+    }
+
     /// <summary>Notes the scheme of each request's Authorization header, to see where the secret went.</summary>
     private sealed class SentAuthorizations() : DelegatingHandler(new HttpClientHandler())
     {

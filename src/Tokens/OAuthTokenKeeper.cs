@@ -148,7 +148,7 @@ public sealed class OAuthTokenKeeper
 
     /// <summary>
     /// The device-code sign-in runs outside the gate, so a renewal for the same slot can still run
-    /// beside it. The later KeepAsync call replaces whatever the renewal kept.
+    /// beside it. Its result is kept under the gate, after whatever the renewal kept or discarded.
     /// </summary>
     public async Task<OAuthOutcome> ObtainAsync(
         OAuthTokenSlot slot,
@@ -171,7 +171,18 @@ public sealed class OAuthTokenKeeper
         }
 
         if( outcome.Token is not null )
-            await KeepAsync( slot, outcome.Token, cancellationToken ).ConfigureAwait( false );
+        {
+            // kept under the gate, so a renewal still in flight keeps or discards before it and not after
+            var gate = await EnterGateAsync( slot, cancellationToken ).ConfigureAwait( false );
+            try
+            {
+                await KeepAsync( slot, outcome.Token, cancellationToken ).ConfigureAwait( false );
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
 
         return outcome;
     }
