@@ -27,9 +27,9 @@ public sealed record OAuthSecrets
 
         return new OAuthSecrets
         {
-            ClientSecret = await secrets.ReadAsync(project, "oauth-client-secret", cancellationToken)
+            ClientSecret = await secrets.ReadAsync(project, OAuthSecretNames.ClientSecret, cancellationToken)
                 .ConfigureAwait(false),
-            Password = await secrets.ReadAsync(project, "oauth-password", cancellationToken)
+            Password = await secrets.ReadAsync(project, OAuthSecretNames.Password, cancellationToken)
                 .ConfigureAwait(false),
         };
     }

@@ -1,3 +1,4 @@
+using Jalronor.Sdk.Desktop.OAuth.Settings;
 using Jalronor.Sdk.Desktop.Projects;
 using Jalronor.Sdk.Domain.Identifiers;
 
@@ -14,7 +15,7 @@ public sealed record OAuthTokenSlot
     public string? SecretKey { get; init; }
 
 
-    public static OAuthTokenSlot Of( SavedProjectSecrets secrets, SavedProjectId project, string secretName = "oauth-token" )
+    public static OAuthTokenSlot Of( SavedProjectSecrets secrets, SavedProjectId project, string secretName = OAuthSecretNames.Token )
     {
         ArgumentNullException.ThrowIfNull( secrets );
         return new OAuthTokenSlot { Name = NameOf( project ), SecretKey = secrets.KeyOf( project, secretName ) };
