@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace Jalronor.Sdk.Desktop.OAuth.Tokens;
 
 /// <summary>
