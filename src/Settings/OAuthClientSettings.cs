@@ -62,9 +62,7 @@ public sealed record OAuthClientSettings
     {
         get
         {
-            var flow = Flow;
-
-            return flow == OAuthFlow.AuthorizationCode || flow == OAuthFlow.Implicit;
+            return Flow == OAuthFlow.AuthorizationCode || Flow == OAuthFlow.Implicit;
         }
     }
 

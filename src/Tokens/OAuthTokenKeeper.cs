@@ -289,7 +289,7 @@ public sealed class OAuthTokenKeeper
             {
                 AccessToken = accessToken,
                 RefreshToken = string.IsNullOrEmpty( kept.RefreshToken ) ? null : kept.RefreshToken,
-                TokenType = string.IsNullOrEmpty( kept.TokenType ) ? "Bearer" : kept.TokenType!,
+                TokenType = string.IsNullOrEmpty( kept.TokenType ) ? "Bearer" : kept.TokenType,
                 ExpiresAt = kept.ExpiresAt is { } at && at == DateTimeOffset.MaxValue ? null : kept.ExpiresAt,
                 Scope = kept.Scope,
                 IdentityToken = kept.IdentityToken,

@@ -16,8 +16,6 @@ namespace Jalronor.Sdk.Desktop.OAuth.Tokens;
 internal sealed class WatchKeptOAuthTokenHandler(OAuthTokenKeeper keeper)
 	: IStreamQueryHandler<WatchKeptOAuthToken, OAuthToken>
 {
-	private OAuthTokenKeeper keeper = keeper;
-
 	/// <summary>
 	/// Yields the slot's token at the start of iteration and after each change thereafter.
 	/// </summary>
@@ -48,10 +46,10 @@ internal sealed class WatchKeptOAuthTokenHandler(OAuthTokenKeeper keeper)
 
 		// Subscribing before the first read means a change that lands while the initial token is
 		// being fetched still queues a signal, so no update is lost between the read and the loop.
-		this.keeper.Changed += onChanged;
+		keeper.Changed += onChanged;
 		try
 		{
-			yield return await this.keeper.KeptAsync(slot, cancellationToken).ConfigureAwait(false);
+			yield return await keeper.KeptAsync(slot, cancellationToken).ConfigureAwait(false);
 
 			// The writer is never completed, so this loop ends only by cancellation, which throws
 			// out of the wait.
@@ -61,14 +59,14 @@ internal sealed class WatchKeptOAuthTokenHandler(OAuthTokenKeeper keeper)
 				// re-reads the current token, so a burst of changes may yield repeated tokens.
 				_ = changes.Reader.TryRead(out _);
 
-				yield return await this.keeper.KeptAsync(slot, cancellationToken).ConfigureAwait(false);
+				yield return await keeper.KeptAsync(slot, cancellationToken).ConfigureAwait(false);
 			}
 		}
 		finally
 		{
 			// Runs when the consumer disposes the enumerator or cancellation ends it, dropping the
 			// keeper's reference to this closure.
-			this.keeper.Changed -= onChanged;
+			keeper.Changed -= onChanged;
 		}
 	}
 }
